@@ -445,9 +445,9 @@ namespace OOBooks
 
         static bool Inside(string p, string dir)
         {
-            // A trailing backslash is added to both paths, so D:\OO Books2 is not inside D:\OO
+            // A trailing separator is added to both paths, so D:\OO Books2 is not inside D:\OO
             // Books. A path equal to the folder counts as inside.
-            string P = Path.GetFullPath(p).TrimEnd('\\') + "\\", D = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string P = Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, D = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return P.StartsWith(D, StringComparison.OrdinalIgnoreCase);
         }
 
