@@ -53,6 +53,31 @@ namespace OOBooks.Tests
             }
         }
 
+        // Job 7: an attached server that vanishes is replaced by an own one (WatchHealth).
+        [Fact]
+        public void AnAttachedServerThatVanishesIsReplaced()
+        {
+            using (var s = new Sandbox())
+            {
+                string root = s.Shell();
+                Shell.StateDir = Path.Combine(root, ".shell");
+                var other = s.StartServer(root);
+                var srv = new ServerManager(root, s.Port);
+                Assert.True(srv.Ensure());
+                Assert.Equal("attached", srv.Mode);
+                var states = new BlockingCollection<string>();
+                srv.StateChanged += (state, detail) => states.Add(state);
+                srv.WatchHealth();
+
+                other.Kill();
+                Assert.Equal("down", Next(states));
+                Assert.Equal("up", Next(states));
+                Assert.Equal("owned", srv.Mode);
+                Assert.Equal(srv.Proc.Id, Sandbox.Instance(s.Port)["pid"]);
+                srv.Stop(false, new List<string>(), null);
+            }
+        }
+
         // Job 8: without a window to ask, Stop ends the server although another client is still
         // connected; keepRunning leaves it running.
         [Fact]
