@@ -92,8 +92,10 @@ namespace OOBooks.Tests
             using (var s = new Sandbox())
             {
                 string setup = s.Setup(), target = s.File("prog"), used = s.File("used");
-                Directory.CreateDirectory(used);
                 Dictionary<string, object> r;
+                Assert.Equal(1, s.Install(setup, Arg("install-dir", target) + " " + Arg("use-existing", used), out r));
+                Assert.Contains("does not exist", (string)r["error"]);
+                Directory.CreateDirectory(used);
                 Assert.Equal(1, s.Install(setup, Arg("install-dir", target) + " " + Arg("use-existing", used), out r));
                 Assert.Contains("has no books folder", (string)r["error"]);
                 Assert.Contains("has no data folder", (string)r["error"]);
@@ -119,11 +121,17 @@ namespace OOBooks.Tests
             {
                 string setup = s.Setup(), target = s.File("prog"), data = s.File("data");
                 Directory.CreateDirectory(Path.GetDirectoryName(LocationFile(s)));
-                File.WriteAllText(LocationFile(s), "D:\\Books");
                 Dictionary<string, object> r;
-                Assert.Equal(1, s.Install(setup, Arg("install-dir", target), out r));
-                Assert.Contains("not valid JSON", (string)r["error"]);
-                Assert.False(Directory.Exists(target));
+                foreach (var damaged in new Dictionary<string, string> {
+                    { "{\"home\": \"Books\", \"mode\": \"chosen\"}", "full path" },
+                    { "{\"home\": \"" + data + "\", \"mode\": \"moved\"}", "mode" },
+                    { "D:\\Books", "not valid JSON" } })
+                {
+                    File.WriteAllText(LocationFile(s), damaged.Key);
+                    Assert.Equal(1, s.Install(setup, Arg("install-dir", target), out r));
+                    Assert.Contains(damaged.Value, (string)r["error"]);
+                    Assert.False(Directory.Exists(target));
+                }
 
                 Assert.Equal(0, s.Install(setup, Arg("install-dir", target) + " " + Arg("data-dir", data), out r));
                 Assert.Equal(data, Sandbox.ReadJson(LocationFile(s))["home"]);
