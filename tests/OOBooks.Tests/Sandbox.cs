@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Web.Script.Serialization;
 
 namespace OOBooks.Tests
 {
@@ -16,7 +15,6 @@ namespace OOBooks.Tests
     {
         static readonly DirectoryInfo Bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
         static readonly string Repo = FindRepo(Bin).FullName;
-        static readonly JavaScriptSerializer Js = new JavaScriptSerializer();
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "oobooks-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         public readonly int Port = FreePort();
@@ -105,7 +103,7 @@ namespace OOBooks.Tests
 
         public static Dictionary<string, object> ReadJson(string file)
         {
-            return (Dictionary<string, object>)Js.DeserializeObject(System.IO.File.ReadAllText(file));
+            return Json.Obj(System.IO.File.ReadAllText(file));
         }
 
         // What Mono's registry holds for a key of HKCU under this HOME, or null without the key.
@@ -125,19 +123,8 @@ namespace OOBooks.Tests
         // GET /api/core/instance on a port, or null when nothing answers.
         public static Dictionary<string, object> Instance(int port)
         {
-            try
-            {
-                using (var c = new WebClient()) return ReadJsonText(c.DownloadString("http://127.0.0.1:" + port + "/api/core/instance"));
-            }
-            catch (WebException) { return null; }
-        }
-
-        static Dictionary<string, object> ReadJsonText(string s) { return (Dictionary<string, object>)Js.DeserializeObject(s); }
-
-        public static bool PortFree(int port)
-        {
-            try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); return true; }
-            catch (SocketException) { return false; }
+            int status;
+            return Json.Obj(Http.Get("http://127.0.0.1:" + port + "/api/core/instance", 3000, out status));
         }
 
         static int FreePort()
@@ -163,11 +150,8 @@ namespace OOBooks.Tests
         public static void StopServer(string keyFile)
         {
             var k = ReadJson(keyFile);
-            using (var c = new WebClient())
-            {
-                c.Headers["x-oo-shell-key"] = (string)k["key"];
-                try { c.UploadString("http://127.0.0.1:" + k["port"] + "/api/core/shutdown", "{}"); } catch (WebException) { }
-            }
+            int status;
+            Http.Post("http://127.0.0.1:" + k["port"] + "/api/core/shutdown", "{}", (string)k["key"], 5000, out status);
             try { Process.GetProcessById((int)k["pid"]).WaitForExit(15000); } catch (ArgumentException) { }
         }
 

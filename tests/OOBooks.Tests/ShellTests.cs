@@ -151,7 +151,7 @@ namespace OOBooks.Tests
                 string url = "http://127.0.0.1:" + s.Port + "/";
                 Assert.Equal(0, s.Run(Path.Combine(root, "OOBooks.exe"), "--server=" + url + " --browser --port=" + s.Port));
                 Assert.Contains("opened browser window at " + url, s.ShellLog(root));
-                Assert.True(Sandbox.PortFree(s.Port));
+                Assert.True(ServerManager.PortFree(s.Port));
                 Assert.False(Directory.Exists(Path.Combine(root, ".shell", "server-" + s.Port + ".key")));
                 Assert.Equal(2, s.Run(Path.Combine(root, "OOBooks.exe"), "--server=nonsense --background"));
             }
