@@ -30,7 +30,7 @@ function shutdown(req, res, body) {
 	if (!key || req.headers['x-oo-shell-key'] !== key) return send(res, 403, { error: 'wrong shell key' });
 	let q;
 	try { q = JSON.parse(body || '{}'); } catch { return send(res, 400, { error: 'not JSON' }); }
-	if (q.detach) { detached = true; return send(res, 200, { result: { stopped: false, detached: true } }); }
+	if (q.detach) { detached = true; return send(res, 200, { result: { detached: true } }); }
 	if (q.ifIdle) {
 		const mine = new Set(q.mine || []);
 		const others = [...clients].filter(([id]) => !mine.has(id)).map(([, c]) => ({ ip: c.ip, ua: c.ua }));

@@ -85,10 +85,10 @@ namespace OOBooks.Tests
         }
 
         // OOBooks.exe --selftest with one case: its JSON report.
-        public Dictionary<string, object> SelfTest(string root, string kase, string more = "")
+        public Dictionary<string, object> SelfTest(string root, string kase)
         {
             string report = File(kase + ".json");
-            Run(Path.Combine(root, "OOBooks.exe"), "--selftest=\"" + report + "\" --selftest-case=" + kase + " --port=" + Port + " " + more);
+            Run(Path.Combine(root, "OOBooks.exe"), "--selftest=\"" + report + "\" --selftest-case=" + kase + " --port=" + Port);
             return ReadJson(report);
         }
 
