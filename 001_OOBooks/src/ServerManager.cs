@@ -328,8 +328,9 @@ namespace OOBooks
         {
             lock (restartGate)              // Exited and a port vanishing can both report it
             {
-                // A close that began while this waited for the lock takes precedence.
-                if (stopping) return;
+                // A close that began while this waited for the lock takes precedence, and a report
+                // that an earlier restart already answered (up or failed) is dropped.
+                if (stopping || Mode == "failed" || Mode == "owned" && !Proc.HasExited) return;
                 Raise("down", why);
 
                 // At most one automatic restart every 5 minutes.

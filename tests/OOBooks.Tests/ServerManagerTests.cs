@@ -53,7 +53,8 @@ namespace OOBooks.Tests
             }
         }
 
-        // Job 7: an attached server that vanishes is replaced by an own one (WatchHealth).
+        // Job 7: an attached server that vanishes is replaced by an own one (WatchHealth); the
+        // checks that come while the new server takes 7 s to start change nothing.
         [Fact]
         public void AnAttachedServerThatVanishesIsReplaced()
         {
@@ -62,6 +63,9 @@ namespace OOBooks.Tests
                 string root = s.Shell();
                 Shell.StateDir = Path.Combine(root, ".shell");
                 var other = s.StartServer(root);
+                string node = Path.Combine(root, "runtime", "node.exe");
+                File.Move(node, node + ".real");
+                s.Script(node, "#!/bin/sh\n[ \"$1\" = --version ] || sleep 7\nexec \"" + node + ".real\" \"$@\"\n");
                 var srv = new ServerManager(root, s.Port);
                 Assert.True(srv.Ensure());
                 Assert.Equal("attached", srv.Mode);
@@ -72,6 +76,8 @@ namespace OOBooks.Tests
                 other.Kill();
                 Assert.Equal("down", Next(states));
                 Assert.Equal("up", Next(states));
+                string late;
+                Assert.False(states.TryTake(out late, 3000), "then " + late);
                 Assert.Equal("owned", srv.Mode);
                 Assert.Equal(srv.Proc.Id, Sandbox.Instance(s.Port)["pid"]);
                 srv.Stop(false, new List<string>(), null);
