@@ -425,6 +425,10 @@ namespace OOBooks
             R["ok"] = failed.Count == 0;
             Steps.Add("removed " + deleted + " program files" + (leftover.Count > 0 ? "; left in place (not installed by Setup): " + string.Join(", ", leftover) : ""));
 
+            if (!Silent) MessageBox.Show(failed.Count == 0
+                ? Product + " was removed.\n\nYour company files are still in:\n" + dataDir
+                : Product + " could not remove " + failed.Count + " file(s) — close " + Product + " and run Uninstall again:\n" + string.Join("\n", failed.Take(8)),
+                "Uninstall " + Product, MessageBoxButtons.OK, failed.Count == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             // This exe lives in %TEMP%: take it away once it is gone.
             try
             {
@@ -434,10 +438,6 @@ namespace OOBooks
                         { UseShellExecute = false, CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden });
             }
             catch { }
-            if (!Silent) MessageBox.Show(failed.Count == 0
-                ? Product + " was removed.\n\nYour company files are still in:\n" + dataDir
-                : Product + " could not remove " + failed.Count + " file(s) — close " + Product + " and run Uninstall again:\n" + string.Join("\n", failed.Take(8)),
-                "Uninstall " + Product, MessageBoxButtons.OK, failed.Count == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             return failed.Count == 0 ? 0 : 3;
         }
 
