@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -32,40 +31,9 @@ namespace OOBooks
         private bool pageReady, closeApproved, negotiating, gotProgress, blockingShutdown;
         private int closeId, dirtyCount;
         private string dirtyTitles = "";
-        private Action ae;
-        private Action<Dictionary<string, object>> af;
 
-        public event Action Initialized
-        {
-            add
-            {
-                Action a = this.ae, b;
-                // Lock-free add: if another thread swaps the delegate between the read and the
-                // CompareExchange, the loop retries with the newer value, so no subscriber is
-                // lost.
-                do { b = a; Action c = (Action)Delegate.Combine(b, value); a = Interlocked.CompareExchange(ref this.ae, c, b); } while (a != b);
-            }
-            remove
-            {
-                Action a = this.ae, b;
-                do { b = a; Action c = (Action)Delegate.Remove(b, value); a = Interlocked.CompareExchange(ref this.ae, c, b); } while (a != b);
-            }
-        }
-
-        public event Action<Dictionary<string, object>> Message
-        {
-            add
-            {
-                Action<Dictionary<string, object>> a = this.af, b;
-                // Same retry loop as Initialized, for message listeners.
-                do { b = a; Action<Dictionary<string, object>> c = (Action<Dictionary<string, object>>)Delegate.Combine(b, value); a = Interlocked.CompareExchange(ref this.af, c, b); } while (a != b);
-            }
-            remove
-            {
-                Action<Dictionary<string, object>> a = this.af, b;
-                do { b = a; Action<Dictionary<string, object>> c = (Action<Dictionary<string, object>>)Delegate.Remove(b, value); a = Interlocked.CompareExchange(ref this.af, c, b); } while (a != b);
-            }
-        }
+        public event Action Initialized;
+        public event Action<Dictionary<string, object>> Message;
 
         public CoreWebView2 Core { get { return web.CoreWebView2; } }
         public bool Headless;
@@ -255,7 +223,7 @@ namespace OOBooks
             // Awaited before Initialized and Navigate so OO_SHELL exists before any page script
             // runs.
             await cw.AddScriptToExecuteOnDocumentCreatedAsync("window.OO_SHELL=" + Json.Write(boot) + ";");
-            var handler = ae;
+            var handler = Initialized;
             // Popups hook this to hand their core to the opener; they have no startUrl, so nothing
             // is navigated here for them.
             if (handler != null) handler();
@@ -436,7 +404,7 @@ namespace OOBooks
             try { m = Json.Obj(e.WebMessageAsJson); } catch { return; }
             if (m == null) return;
 
-            var handler = af;
+            var handler = Message;
             // Listeners see every parsed message before the built-in handling; a throwing listener
             // is logged and handling continues.
             if (handler != null) { try { handler(m); } catch (Exception x) { Log.Shell("message listener: " + x.Message); } }
