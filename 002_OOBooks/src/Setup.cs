@@ -26,9 +26,9 @@ namespace OOBooks
         const string Product = "OO Books";
         const string UninstallName = "uninstall.exe";
 
-        static readonly Dictionary<string, string> A = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, string> Options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         static readonly List<string> Steps = new List<string>();
-        static string Arg(string k) { string v; return A.TryGetValue(k, out v) ? v : null; }
+        static string Arg(string k) { string v; return Options.TryGetValue(k, out v) ? v : null; }
         /// <summary>
         /// Only presence counts, so --silent=0 is silent too.
         /// </summary>
@@ -64,41 +64,41 @@ namespace OOBooks
                 // "--name" stores "1". Arguments without "--" are ignored, keys are
                 // case-insensitive, and a repeated key keeps the last value. Example:
                 // --install-dir=D:\a=b gives install-dir = D:\a=b.
-                if (eq < 0) A[a.Substring(2)] = "1"; else A[a.Substring(2, eq - 2)] = a.Substring(eq + 1);
+                if (eq < 0) Options[a.Substring(2)] = "1"; else Options[a.Substring(2, eq - 2)] = a.Substring(eq + 1);
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            var R = new Dictionary<string, object>();
-            R["steps"] = Steps;
+            var result = new Dictionary<string, object>();
+            result["steps"] = Steps;
             try
             {
                 // Exit codes: 0 done, 1 error, 2 cancelled, 3 uninstall finished with files that
                 // could not be removed.
-                int code = Arg("uninstall") != null ? Uninstall(R) : Install(R);
-                R["code"] = code;
+                int code = Arg("uninstall") != null ? Uninstall(result) : Install(result);
+                result["code"] = code;
                 // A relaunched uninstall leaves the result file to the TEMP copy, which holds the
                 // real outcome. A failed write is swallowed so it never changes the exit code.
-                if (Arg("result") != null && !R.ContainsKey("relaunched"))
-                    try { File.WriteAllText(Arg("result"), Json.Write(R), new UTF8Encoding(false)); } catch { }
+                if (Arg("result") != null && !result.ContainsKey("relaunched"))
+                    try { File.WriteAllText(Arg("result"), Json.Write(result), new UTF8Encoding(false)); } catch { }
                 return code;
             }
             catch (Exception e)
             {
-                R["error"] = e.Message;
+                result["error"] = e.Message;
                 Steps.Add("failed: " + e.Message);
-                R["code"] = 1;
+                result["code"] = 1;
                 // In silent mode the error only reaches the result file and the exit code.
                 if (!Silent) MessageBox.Show(e.Message, Product + " Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                if (Arg("result") != null && !R.ContainsKey("relaunched"))
-                    try { File.WriteAllText(Arg("result"), Json.Write(R), new UTF8Encoding(false)); } catch { }
+                if (Arg("result") != null && !result.ContainsKey("relaunched"))
+                    try { File.WriteAllText(Arg("result"), Json.Write(result), new UTF8Encoding(false)); } catch { }
                 return 1;
             }
         }
 
         // --------------------------------------------------------- install
 
-        static int Install(Dictionary<string, object> R)
+        static int Install(Dictionary<string, object> result)
         {
             string stage = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), Product);
             string manifestPath = Path.Combine(stage, "MANIFEST.json");
@@ -137,8 +137,8 @@ namespace OOBooks
             var pointerDamaged = legacy.Count == 0 && pointerProblem != null && Arg("data-dir") == null && Arg("use-existing") == null;
             if (pointerDamaged)
             {
-                R["pointerDamaged"] = pointerPath;
-                R["pointerProblem"] = pointerProblem;
+                result["pointerDamaged"] = pointerPath;
+                result["pointerProblem"] = pointerProblem;
                 if (Silent)
                     throw new Exception("The record of where your company files are kept (" + pointerPath + ") cannot be read: " + pointerProblem +
                         "\n\nNothing was installed. Run Setup with --data-dir=<folder> or --use-existing=<folder>, or correct that file.");
@@ -159,9 +159,9 @@ namespace OOBooks
             bool useExisting = Arg("use-existing") != null;
             bool startWithWindows = Arg("start-with-windows") != null;
             bool wantShortcut = Arg("no-shortcut") == null;
-            R["version"] = version;
-            R["installDir"] = target;
-            R["legacy"] = legacy;
+            result["version"] = version;
+            result["installDir"] = target;
+            result["legacy"] = legacy;
 
             if (!Silent)
             {
@@ -169,7 +169,7 @@ namespace OOBooks
                     SetupRules.Preselect(existing, pointerDamaged)))
                 {
                     // Nothing has been changed yet.
-                    if (f.ShowDialog() != DialogResult.OK) { R["cancelled"] = true; return 2; }
+                    if (f.ShowDialog() != DialogResult.OK) { result["cancelled"] = true; return 2; }
                     dataDir = f.DataDir;
                     startWithWindows = f.StartWithWindows;
                     useExisting = f.UseExisting;
@@ -181,7 +181,7 @@ namespace OOBooks
             // so it is pointed to and not set up anew.
             if (legacy.Count == 0 && !useExisting && !string.IsNullOrEmpty((dataDir ?? "").Trim()) && SetupRules.OwnKey(dataDir))
             {
-                useExisting = true; existing = dataDir; R["ownKey"] = true;
+                useExisting = true; existing = dataDir; result["ownKey"] = true;
             }
 
             string pointerToWrite = null;
@@ -197,7 +197,7 @@ namespace OOBooks
                 // uninstalling would reach the company files.
                 if (Inside(existing, target) || Inside(target, existing)) throw new Exception("Install " + Product + " into a different folder from the one that holds your company files (" + existing + ").");
                 dataDir = existing;
-                R["existing"] = markers;
+                result["existing"] = markers;
                 pointerToWrite = SetupRules.PointerToWrite(curDir, curFrom, dataDir, true);
             }
             else if (legacy.Count == 0)
@@ -208,10 +208,10 @@ namespace OOBooks
                 pointerToWrite = SetupRules.PointerToWrite(curDir, curFrom, dataDir, false);
             }
             // In the old layout the company files live in the program folder itself.
-            R["dataDir"] = legacy.Count > 0 ? target : dataDir;
+            result["dataDir"] = legacy.Count > 0 ? target : dataDir;
 
             // A running server may hold program files open, so it is stopped before any copy.
-            StopRunning(target, R);
+            StopRunning(target, result);
 
             // ----- copy the new version (staging copy -> verified -> in place)
             Directory.CreateDirectory(target);
@@ -269,7 +269,7 @@ namespace OOBooks
                 if (pointerToWrite != null) SetupRules.WritePointer(PointerFile, dataDir, pointerToWrite);
                 Steps.Add(pointerToWrite == null && curFrom == "chosen"
                     ? "company files: " + dataDir + " (the folder chosen when " + Product + " was first installed - kept as it was recorded)"
-                    : "company files: keeps using the " + Product + " in " + dataDir + " (" + string.Join(", ", (List<string>)R["existing"]) + ") - nothing moved or copied");
+                    : "company files: keeps using the " + Product + " in " + dataDir + " (" + string.Join(", ", (List<string>)result["existing"]) + ") - nothing moved or copied");
             }
             else if (legacy.Count == 0)
             {
@@ -324,7 +324,7 @@ namespace OOBooks
             // describes what an uninstall may remove.
             File.WriteAllText(Path.Combine(target, "install-manifest.json"), Json.Write(manifestOut), new UTF8Encoding(false));
 
-            R["files"] = shipped.Count; R["ok"] = true;
+            result["files"] = shipped.Count; result["ok"] = true;
             if (!Silent)
             {
                 var r = MessageBox.Show(Product + " " + version + " is installed.\n\nYour company files are kept in:\n" + (legacy.Count > 0 ? target : dataDir) +
@@ -342,7 +342,7 @@ namespace OOBooks
         // copy deletes the installed files: a process can not reliably delete
         // its own folder. Setup never removes company files and never any path
         // outside the program folder.
-        static int Uninstall(Dictionary<string, object> R)
+        static int Uninstall(Dictionary<string, object> result)
         {
             string exeDir = Path.GetDirectoryName(Application.ExecutablePath);
             // The TEMP copy lives in %TEMP%, so it gets the program folder through --from-temp.
@@ -353,7 +353,7 @@ namespace OOBooks
             // thing uninstall may remove.
             if (manifest == null) throw new Exception("No " + Product + " installed by Setup was found in " + target + " (install-manifest.json is missing) — nothing was removed.");
             string dataDir = Json.Str(manifest, "dataDir");
-            R["installDir"] = target; R["dataDir"] = dataDir;
+            result["installDir"] = target; result["dataDir"] = dataDir;
 
             if (Arg("from-temp") == null)
             {
@@ -363,7 +363,7 @@ namespace OOBooks
                     var r = MessageBox.Show("Remove " + Product + " from this computer?\n\nYour company files in\n" + dataDir +
                         "\nare NOT removed — reinstalling " + Product + " opens them again.", "Uninstall " + Product,
                         MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-                    if (r != DialogResult.OK) { R["cancelled"] = true; return 2; }
+                    if (r != DialogResult.OK) { result["cancelled"] = true; return 2; }
                 }
                 // Eight random hex digits keep copies apart, e.g. OOBooks-Uninstall-1a2b3c4d.exe.
                 string temp = Path.Combine(Path.GetTempPath(), Product.Replace(" ", "") + "-Uninstall-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
@@ -375,13 +375,13 @@ namespace OOBooks
                 string args = "--uninstall --silent-confirmed --from-temp=\"" + target + "\" --parent=" + System.Diagnostics.Process.GetCurrentProcess().Id +
                     (Silent ? " --silent" : "") + (Arg("result") != null ? " --result=\"" + Arg("result") + "\"" : "");
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(temp, args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() });
-                R["relaunched"] = temp;
+                result["relaunched"] = temp;
                 return 0;
             }
 
             // from-temp flow
             int parent; if (int.TryParse(Arg("parent") ?? "", out parent)) try { System.Diagnostics.Process.GetProcessById(parent).WaitForExit(30000); } catch { }
-            StopRunning(target, R);
+            StopRunning(target, result);
             int deleted = 0;
             var failed = new List<string>();
             var listed = Json.Strs(manifest, "files");
@@ -420,9 +420,9 @@ namespace OOBooks
                     if (v != null && v.IndexOf(target, StringComparison.OrdinalIgnoreCase) >= 0) run.DeleteValue(Product, false);
                 }
             }
-            R["removed"] = deleted; R["failed"] = failed; R["leftovers"] = leftover;
-            R["dataDirIntact"] = dataDir != null && Directory.Exists(dataDir);
-            R["ok"] = failed.Count == 0;
+            result["removed"] = deleted; result["failed"] = failed; result["leftovers"] = leftover;
+            result["dataDirIntact"] = dataDir != null && Directory.Exists(dataDir);
+            result["ok"] = failed.Count == 0;
             Steps.Add("removed " + deleted + " program files" + (leftover.Count > 0 ? "; left in place (not installed by Setup): " + string.Join(", ", leftover) : ""));
 
             if (!Silent) MessageBox.Show(failed.Count == 0
@@ -447,8 +447,8 @@ namespace OOBooks
         {
             // A trailing separator is added to both paths, so D:\OO Books2 is not inside D:\OO
             // Books. A path equal to the folder counts as inside.
-            string P = Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, D = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return P.StartsWith(D, StringComparison.OrdinalIgnoreCase);
+            string fullPath = Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, fullDir = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return fullPath.StartsWith(fullDir, StringComparison.OrdinalIgnoreCase);
         }
 
         static string FindRunningExisting(string target)
@@ -532,7 +532,7 @@ namespace OOBooks
         /// OWN key file + the /api/core/shutdown request before any file is
         /// replaced. Only OO Books instances rooted in the target folder are touched.
         /// </summary>
-        static void StopRunning(string target, Dictionary<string, object> R)
+        static void StopRunning(string target, Dictionary<string, object> result)
         {
             string shell = Path.Combine(target, ".shell");
             if (!Directory.Exists(shell)) return;
