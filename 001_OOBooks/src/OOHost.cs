@@ -42,10 +42,10 @@ internal static class Shell {
 	public static string PendingFallback { get { return fallback; } }
 
 	public static string EdgePath() {
-		foreach (string base_ in new[] { Environment.GetEnvironmentVariable("ProgramFiles(x86)"),
+		foreach (string folder in new[] { Environment.GetEnvironmentVariable("ProgramFiles(x86)"),
 				Environment.GetEnvironmentVariable("ProgramFiles"), Environment.GetEnvironmentVariable("LOCALAPPDATA") }) {
-			if (string.IsNullOrEmpty(base_)) continue;
-			string p = Path.Combine(base_, "Microsoft", "Edge", "Application", "msedge.exe");
+			if (string.IsNullOrEmpty(folder)) continue;
+			string p = Path.Combine(folder, "Microsoft", "Edge", "Application", "msedge.exe");
 			if (File.Exists(p)) return p;
 		}
 		// Empty means not found; callers compare against "".

@@ -232,8 +232,8 @@ namespace OOBooks
             Proc = p;
 
             // Wait for the server to answer (up to 120 s).
-            var swW = Stopwatch.StartNew();
-            while (swW.ElapsedMilliseconds < 120000)
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 120000)
             {
                 // Checking for exit first reports a crashed start with its exit code at once,
                 // instead of after the full 120 s.

@@ -142,8 +142,8 @@ namespace OOBooks
 		public static string ReinstallExisting(string pointerHome, string pointerMode)
 		{
 			if (String.IsNullOrEmpty(pointerHome)) return null;
-			var q = Ask(new Dictionary<string, object> { { "op", "adopted" }, { "home", pointerHome }, { "mode", pointerMode } });
-			return Json.Bool(q, "adopted") ? pointerHome : null;
+			var answer = Ask(new Dictionary<string, object> { { "op", "adopted" }, { "home", pointerHome }, { "mode", pointerMode } });
+			return Json.Bool(answer, "adopted") ? pointerHome : null;
 		}
 
 		// The mode the pointer needs writing with, or null when it needs no writing.
@@ -158,7 +158,7 @@ namespace OOBooks
 			return "existing";
 		}
 
-		// Where the "your data folder" box starts: an explicit -DataDir wins; then the current pointer home; then, only when the pointer is not damaged, the suggestion; otherwise empty.
+		// Where the "your data folder" box starts: an explicit --data-dir wins; then the current pointer home; then, only when the pointer is not damaged, the suggestion; otherwise empty.
 		public static string InitialDataDir(string argDataDir, string pointerHome, bool pointerDamaged, string suggested)
 		{
 			if (!String.IsNullOrEmpty(argDataDir)) return argDataDir;
